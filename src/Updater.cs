@@ -22,7 +22,7 @@ internal static class Updater
         // Relata a versão e o hash da própria casca ao servidor.
         var atual = ContentStore.Resolver();
         string q = "?v=" + Uri.EscapeDataString(atual?.Version ?? "") + "&sh=" + HashDoProprioCodigo() + "&p=windows";
-        string json = await Http.GetStringAsync($"https://updates.example/app/latest{q}");
+        string json = await Http.GetStringAsync($"{Shell.Servidor}/app/latest{q}");
         var manifestNode = JsonNode.Parse(json)!;
         string texto = manifestNode["manifest"]!.GetValue<string>();
         string sig = manifestNode["sig"]!.GetValue<string>();
@@ -167,7 +167,7 @@ internal static class Updater
                 Directory.CreateDirectory(Path.GetDirectoryName(destino)!);
 
                 // Each segment is escaped on its own so the slashes remain separators in the URL.
-                string url = $"https://updates.example/app/v/{versao}/{string.Join("/", rel.Split('/').Select(Uri.EscapeDataString))}";
+                string url = $"{Shell.Servidor}/app/v/{versao}/{string.Join("/", rel.Split('/').Select(Uri.EscapeDataString))}";
                 using var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
                 resp.EnsureSuccessStatusCode();
                 using var hash = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
@@ -233,7 +233,7 @@ internal static class Updater
             string? sha = m["shell_sha256"]?["windows"]?.GetValue<string>();
             // A relative path from the manifest is resolved against the update host; anything that
             // is not https is then refused.
-            if (url != null && url.StartsWith('/')) url = "https://updates.example" + url;
+            if (url != null && url.StartsWith('/')) url = Shell.Servidor + url;
             if (url == null || !url.StartsWith("https://") || sha?.Length != 64)
                 return new { ok = false, error = "sem pacote do cliente no manifesto" };
             string ext = Path.GetExtension(new Uri(url).AbsolutePath).ToLowerInvariant();

@@ -156,7 +156,7 @@ internal static class Navegador
                     Ui(() => { try { _ctl?.MoveFocus(CoreWebView2MoveFocusReason.Programmatic); } catch { } });
                     return new { ok = true };
                 case "config":
-                    try { _voltarInteligente = false; } catch { }
+                    try { _voltarInteligente = d?["smartBack"]?.GetValue<bool>() ?? false; } catch { }
                     return new { ok = true };
                 case "back":
                     Navegar(-1);
@@ -616,7 +616,7 @@ internal static class Navegador
     static void LerConfig(JsonNode d)
     {
         try { _adblock = d?["adblock"]?.GetValue<bool>() ?? _adblock; } catch { }
-        try { _voltarInteligente = false; } catch { }
+        try { _voltarInteligente = d?["smartBack"]?.GetValue<bool>() ?? _voltarInteligente; } catch { }
         LerDominios(d);
         LerBlacklist(d);
         // An empty script, or one of 300000 characters or more, is ignored and the previous script
