@@ -6,8 +6,10 @@
 set -eu
 cd "$(dirname "$0")"
 porta=${PORTA:-5443}
-dotnet build stubs/ServidorAtualizacao -v q --nologo -clp:ErrorsOnly
-dotnet build src -p:PhotinoStandIn=true -v q --nologo -clp:ErrorsOnly
+# Compila em silêncio; só mostra a saída se falhar.
+compilar() { local saida; saida=$(dotnet build "$@" -nologo 2>&1) || { echo "$saida"; return 1; }; }
+compilar stubs/ServidorAtualizacao
+compilar src -p:PhotinoStandIn=true
 dotnet stubs/ServidorAtualizacao/bin/Debug/net10.0/ServidorAtualizacao.dll --pasta stubs/conteudo-exemplo \
   --version 1.0.1 --build 2 --notes "Conteúdo de exemplo" --urls "https://localhost:$porta" "$@" &
 servidor=$!

@@ -106,8 +106,9 @@ internal static class Sobreposicao
     public static void Seguir(nint pai)
     {
         if (_janela == nint.Zero || !_visivel || !AreaCliente(pai, out var area) || area == _area) return;
-        if (area.Size != _area.Size) Pintar(area);
-        else SetWindowPos(_janela, nint.Zero, area.X, area.Y, 0, 0, SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE);
+        if (area.Size != _area.Size) { Pintar(area); return; }
+        SetWindowPos(_janela, nint.Zero, area.X, area.Y, 0, 0, SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE);
+        _area = area;
     }
 
     public static void Destruir()
