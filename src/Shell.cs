@@ -116,8 +116,9 @@ internal static class Shell
         var atual = ContentStore.Resolver();
         string raiz = atual?.Pasta ?? Path.Combine(AppContext.BaseDirectory, "web");
         string rel = caminho == "/" ? "index.html" : caminho[1..];
-        if (!CaminhoSeguro(rel) || !File.Exists(Path.Combine(raiz, rel))) { resp.StatusCode = 404; return; }
-        byte[] dados = File.ReadAllBytes(Path.Combine(raiz, rel));
+        string arquivo = Path.Combine(raiz, rel);
+        if (!CaminhoSeguro(rel) || !File.Exists(arquivo)) { resp.StatusCode = 404; return; }
+        byte[] dados = File.ReadAllBytes(arquivo);
         string ext = Path.GetExtension(rel);
         if (ext.Equals(".html", StringComparison.OrdinalIgnoreCase) || ext.Equals(".htm", StringComparison.OrdinalIgnoreCase))
         {
