@@ -52,10 +52,10 @@ internal static class Navegador
     static Rectangle _ultBP = Rectangle.Empty;
     static volatile string _pipEvento = "";     // "expand"/"close" aguardando o poll do JS
     /// <summary>
-    /// This reads the event and then clears it, so each "expand" or "close" reaches only one poll.
-    /// The read and the clear are not atomic. An event set between them by another thread is lost.
+    /// This reads the event and clears it in one atomic exchange, so each "expand" or "close"
+    /// reaches exactly one poll, even when the UI thread sets it while a poll is running.
     /// </summary>
-    static string PegarPipEvento() { var e = _pipEvento; _pipEvento = ""; return e; }
+    static string PegarPipEvento() { return Interlocked.Exchange(ref _pipEvento, ""); }
     static readonly string PastaPerfil = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlneRo", "navegador");
     // Pasta de extensões descompactadas (uma pasta com manifest.json por extensão).
@@ -179,10 +179,9 @@ internal static class Navegador
                 }
                 case "poll":
                 {
-                    // The flag is read and then cleared, so each click is reported only once. A
-                    // click recorded between the read and the clear shows up in the next poll.
-                    bool fora = _cliqueFora;
-                    _cliqueFora = false;
+                    // The flag is read and cleared in one atomic exchange, so each click is
+                    // reported exactly once, even when the timer records it during the poll.
+                    bool fora = Interlocked.Exchange(ref _cliqueFora, false);
                     return new
                     {
                         ok = true,
@@ -277,6 +276,7 @@ internal static class Navegador
             WS_CHILD | WS_VISIBLE | WS_CLIPSIBLINGS | WS_CLIPCHILDREN | SS_WHITERECT,
             0, 0, w, h, pai, nint.Zero, nint.Zero, nint.Zero);
         if (host == nint.Zero) throw new InvalidOperationException("não foi possível criar a janela do navegador");
+        CoreWebView2Controller ctl = null;
         try
         {
             // The environment and its profile folder are created once and shared by every
@@ -291,7 +291,7 @@ internal static class Navegador
                 };
                 _env = await CoreWebView2Environment.CreateAsync(null, PastaPerfil, opcoes);
             }
-            var ctl = await _env.CreateCoreWebView2ControllerAsync(host);
+            ctl = await _env.CreateCoreWebView2ControllerAsync(host);
             var web = ctl.CoreWebView2;
             ctl.Bounds = new Rectangle(0, 0, w, h);
             ctl.IsVisible = true;
@@ -302,8 +302,9 @@ internal static class Navegador
         }
         catch
         {
-            // If creating the controller or the script fails, the host window is destroyed so no
-            // empty STATIC child is left on the parent.
+            // If creating the controller or the script fails, a controller already created is
+            // closed and the host window is destroyed, so no empty STATIC child is left on the parent.
+            try { ctl?.Close(); } catch { }
             try { DestroyWindow(host); } catch { }
             throw;
         }
